@@ -15,6 +15,7 @@ using System.Windows.Forms;
 using System.Xml;
 using BlueCieloECM.InnoCielo.Meridian.Client;
 using BlueCieloECM.InnoCielo.Meridian.Server;
+using IdentityModel.Client;
 using IdentityModel.OidcClient;
 using IdentityModel.OidcClient.Browser;
 using Microsoft.Win32;
@@ -635,7 +636,7 @@ namespace BCSyncUnlock
                 {
                     BrowserDisplayMode = DisplayMode.Visible
                 };
-                loginRequest.FrontChannelExtraParameters = new { tenant = "tenant:" + tenantId };
+                loginRequest.FrontChannelExtraParameters = new System.Collections.Generic.Dictionary<string, string> { { "tenant", "tenant:" + tenantId } };
                 var result = await client.LoginAsync(loginRequest);
 
                 if (result.IsError)
