@@ -416,7 +416,7 @@ namespace BCSyncUnlock
                             if (folderLocation.Length > 1)
                                 sFolderLWSPath = folderLocation + "\\" + itnFolders.Attributes["_DISPLAYNAME"].Value;
                             else
-                                sFolderLWSPath = itnFolders.Attributes["_DISPLAYNAME"].Value;
+                                sFolderLWSPath = "\\" + itnFolders.Attributes["_DISPLAYNAME"].Value;
 
                             sFolderLWSPath = sLWSPath + sFolderLWSPath;
 
