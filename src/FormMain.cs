@@ -137,7 +137,7 @@ namespace BCSyncUnlock
 
 						int maxWaitMs = (Properties.Settings.Default.MaxWait > 0) ? Properties.Settings.Default.MaxWait : -1;
 
-						proc.WaitForExit(maxWaitMs);
+						WaitForExit(proc, maxWaitMs);
 
 						if (!proc.HasExited) {
 							// if it is stalled, then kill it
@@ -196,6 +196,13 @@ namespace BCSyncUnlock
 
 			} // using (var client = new BCNameSpace())
 		}
+        // Under Mono, Process.WaitForExit doesn't wait for a process that this one didn't start: poll it.
+        static void WaitForExit(Process proc, int maxWaitMs)
+        {
+            var waited = Stopwatch.StartNew();
+            while (!proc.HasExited && (maxWaitMs < 0 || waited.ElapsedMilliseconds < maxWaitMs))
+                System.Threading.Thread.Sleep(100);
+        }
         public void UnlockDocument(BCDocument doc, BCRepository dr)
 		{
 			try {
@@ -555,7 +562,7 @@ namespace BCSyncUnlock
 
                         int maxWaitMs = (Properties.Settings.Default.MaxWait > 0) ? Properties.Settings.Default.MaxWait : -1;
 
-                        proc.WaitForExit(maxWaitMs);
+                        WaitForExit(proc, maxWaitMs);
 
                         if (!proc.HasExited)
                         {
