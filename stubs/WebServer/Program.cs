@@ -30,21 +30,28 @@ namespace WebServer
 			listener.Prefixes.Add("http://127.0.0.1:" + port + "/Meridian/");
 			listener.Start();
 			new Thread(() => {
-				while (listener.IsListening) {
-					var context = listener.GetContext();
-					byte[] body = null;
-					try {
-						body = Answer(context.Request, Path.GetFullPath(root));
-					}
-					catch (Exception ex) {
-						Console.Error.WriteLine(ex.Message);
-					}
-					context.Response.StatusCode = body == null ? 404 : 200;
-					context.Response.OutputStream.Write(body ?? new byte[0], 0, body?.Length ?? 0);
-					context.Response.Close();
+				try {
+					while (true) Serve(listener.GetContext(), Path.GetFullPath(root));
+				}
+				catch (HttpListenerException) {
+					// the listener was stopped
 				}
 			}) { IsBackground = true }.Start();
 			return listener;
+		}
+
+		static void Serve(HttpListenerContext context, string root)
+		{
+			byte[] body = null;
+			try {
+				body = Answer(context.Request, root);
+			}
+			catch (Exception ex) {
+				Console.Error.WriteLine(ex.Message);
+			}
+			context.Response.StatusCode = body == null ? 404 : 200;
+			context.Response.OutputStream.Write(body ?? new byte[0], 0, body?.Length ?? 0);
+			context.Response.Close();
 		}
 
 		static byte[] Answer(HttpListenerRequest request, string root)
