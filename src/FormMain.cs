@@ -302,9 +302,9 @@ namespace BCSyncUnlock
                 Print("  Exception raised in UnlockDocumentInContext: " + ex.Message);
             }
         }
-        void buttonUnlockFiles_Click(object sender, EventArgs e)
+        async void buttonUnlockFiles_Click(object sender, EventArgs e)
 		{
-            if (System.Convert.ToInt32(Registry.CurrentUser.OpenSubKey(_SiteCacheKeyHKCU).GetValue("OfflineMode", 1).ToString()) == 0)
+            if (System.Convert.ToInt32((Registry.CurrentUser.OpenSubKey(_SiteCacheKeyHKCU)?.GetValue("OfflineMode", 1) ?? 1).ToString()) == 0)
             {
                 Print("Starting sync and unlock (in online Mode)...");
                 DoUnlock();
@@ -313,7 +313,16 @@ namespace BCSyncUnlock
             else
             {
                 Print("Starting sync and unlock (in remote mode)...");
-                RemoteModeSyncUnlockDoc();
+                buttonUnlockFiles.Enabled = false;
+                try
+                {
+                    await RemoteModeSyncUnlockDoc();
+                }
+                catch (Exception ex)
+                {
+                    Print(_ErrorLabel + ex.Message);
+                }
+                buttonUnlockFiles.Enabled = true;
             }
         }
         void Print(string s)
@@ -488,10 +497,12 @@ namespace BCSyncUnlock
                                 string sFinalURL = batchResultNode.Attributes["RedirectURL"].Value;
                                 sFinalURL = sPowerWebUrl + sFinalURL.Substring(2);
                                 response = await unlockAndUploadClient.GetAsync(sFinalURL);
+                                response.EnsureSuccessStatusCode();
 
                                 // the 3rd call to unlock it
                                 string sUnlockURL = sPowerWebUrl + "?InvokeCommand&cmd=Unlock&vault=" + sVaultOID + "&oid=" + sFileOID;
                                 response = await unlockAndUploadClient.GetAsync(sUnlockURL);
+                                response.EnsureSuccessStatusCode();
 
                                 try
                                 {
@@ -799,7 +810,7 @@ namespace BCSyncUnlock
                             cs.UseOpenIdConnectAuthentication = (iT ?? 0) != 0;
                     }
 
-                    cs.OpenIdConnectSettings.IssuerUri = string.Empty;
+                    cs.OpenIdConnectSettings.IssuerUri = Properties.Settings.Default.IssuerUri;
                     sT = rk?.GetValue(_SiteCacheIssuerUri) as string;
                     if (!string.IsNullOrWhiteSpace(sT))
                     {
@@ -829,7 +840,7 @@ namespace BCSyncUnlock
                         }
                     }
 
-                    cs.OpenIdConnectSettings.M360Domain = string.Empty;
+                    cs.OpenIdConnectSettings.M360Domain = Properties.Settings.Default.M360Domain;
                     sT = rk?.GetValue(_SiteCacheM360Domain) as string;
                     if (!string.IsNullOrWhiteSpace(sT))
                     {

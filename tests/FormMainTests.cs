@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using BCSyncUnlock.Properties;
@@ -127,10 +129,56 @@ namespace BCSyncUnlock.Tests
 			Assert.Contains("Nothing to process", log);
 		}
 
+		// A web server that lists a locked a.dwg in vault Docs, then refuses its upload and its unlock.
+		static HttpListener Refusing()
+		{
+			var listener = new HttpListener();
+			listener.Prefixes.Add("http://127.0.0.1:" + Port + "/Meridian/");
+			listener.Start();
+			new Thread(() => {
+				try {
+					while (true) {
+						var context = listener.GetContext();
+						string query = context.Request.Url.Query;
+						string answer = query.Contains("vaults=") ? "<SyncAndUnlockDoc><Vaults><Vault OID='Docs' _DISPLAYNAME='Docs'>"
+								+ "<DocumentInfo OID='a' _LOCATION='\\' _DISPLAYNAME='a.dwg' lock='1'/></Vault></Vaults></SyncAndUnlockDoc>"
+							: query.Contains("upload=1") ? "<SyncAndUnlockDoc><UploadInitialRequest RedirectURL='./?upload=2'/></SyncAndUnlockDoc>"
+							: query.Contains("upload=2") ? "<BatchResult RedirectURL='./?upload=3'/>" : "refused";
+						byte[] body = Encoding.UTF8.GetBytes(answer);
+						context.Response.StatusCode = answer == "refused" ? 500 : 200;
+						context.Response.OutputStream.Write(body, 0, body.Length);
+						context.Response.Close();
+					}
+				}
+				catch (HttpListenerException) {
+				}
+			}) { IsBackground = true }.Start();
+			return listener;
+		}
+
 		[Fact]
-		public void RemoteModeStopsWithItsMessageWhenASettingOrTheTenantLookupFails()
+		public void RemoteModeKeepsTheEditedFileWhenTheServerRefusesItsUploadAndUnlock()
+		{
+			string edited = Path.Combine(workspace, "Docs,D-Docs", "a.dwg");
+			Directory.CreateDirectory(Path.GetDirectoryName(edited));
+			File.WriteAllText(edited, "my edits");
+			SetUser("BCSiteCacheURL", "http://127.0.0.1:" + Port + "/SiteCache");
+			SetUser("PowerWebURL", "http://127.0.0.1:" + Port + "/");
+
+			string log;
+			using (Refusing()) {
+				log = Start("Done");
+			}
+
+			Assert.Equal("my edits", File.ReadAllText(edited));
+			Assert.Matches(@"\* Failed to process '.*Docs,D-Docs\\a\.dwg'", log);
+		}
+
+		[Fact]
+		public void RemoteModeStopsWithItsMessageWhenASettingTheServerOrTheTenantLookupFails()
 		{
 			Registry.LocalMachine.DeleteSubKeyTree(MachineKey);
+			Registry.CurrentUser.DeleteSubKeyTree(UserKey);
 			string log = Start("");
 			Assert.Contains("SiteCache URL is not specified", log);
 			Assert.Contains("PowerWeb URL is not specified", log);
@@ -139,12 +187,21 @@ namespace BCSyncUnlock.Tests
 
 			Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + MachineKey, "WorkSpaceLocation", Path.Combine(work, "ws"));
 			SetUser("BCSiteCacheURL", "http://127.0.0.1:" + Port + "/SiteCache");
-			SetUser("PowerWebURL", "http://127.0.0.1:" + Port + "/");
+			// nothing listens on the web server's port
+			SetUser("PowerWebURL", "http://127.0.0.1:9/");
+			Directory.CreateDirectory(Path.Combine(workspace, "Docs,D-Docs"));
+			Assert.EndsWith("Error : Connection refused", Start("Connection refused").TrimEnd());
+
 			Registry.SetValue(@"HKEY_CURRENT_USER\" + UserKey + @"\BCSiteCacheAuth", "UseOpenIdConnectAuthentication", 1);
 			Assert.EndsWith("Tenant name is not configured.", Start("").TrimEnd());
 
 			// a tenant whose lookup fails at once: nothing listens on that port
 			Registry.SetValue(@"HKEY_CURRENT_USER\" + UserKey + @"\BCSiteCacheAuth", "M360Tenant", "127.0.0.1:9");
+			Assert.Contains("Cannot get Tenant ID for the tenant 127 in domain 0.0.1:9.", Start("0.0.1:9."));
+
+			// the domain in the settings alone
+			Registry.SetValue(@"HKEY_CURRENT_USER\" + UserKey + @"\BCSiteCacheAuth", "M360Tenant", "127");
+			Settings.Default["M360Domain"] = "0.0.1:9";
 			Assert.Contains("Cannot get Tenant ID for the tenant 127 in domain 0.0.1:9.", Start("0.0.1:9."));
 		}
 
