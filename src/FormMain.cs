@@ -127,9 +127,7 @@ namespace BCSyncUnlock
 				string[] procSpecs = Properties.Settings.Default.WaitFor.Split(',');
 
 				foreach (var procSpec in procSpecs) {
-					procSpec.Trim();
-
-					Process[] procs = Process.GetProcessesByName(procSpec);
+					Process[] procs = Process.GetProcessesByName(procSpec.Trim());
 
 					foreach (var proc in procs) {
 
@@ -184,7 +182,8 @@ namespace BCSyncUnlock
 											UnlockDocumentInContext(dr, client);
 										}
 									}
-								} catch (Exception) {
+								} catch (Exception ex) {
+									Print("  Exception raised in DoUnlock: " + ex.Message);
 								}
 							}
 
@@ -514,13 +513,16 @@ namespace BCSyncUnlock
                                 }
                                 catch
                                 {
+                                    Print("  * Failed to delete '" + sLWSFilePath + "'");
                                     continue;
                                 }
 
                                 // Download the document
-                                WebClient webClient = new WebClient();
-                                webClient.UseDefaultCredentials = true;
-                                webClient.DownloadFile(sDownloadURL, sLWSFilePath);
+                                using (WebClient webClient = new WebClient())
+                                {
+                                    webClient.UseDefaultCredentials = true;
+                                    webClient.DownloadFile(sDownloadURL, sLWSFilePath);
+                                }
 
                             }
                             catch
@@ -562,9 +564,7 @@ namespace BCSyncUnlock
 
                 foreach (var procSpec in procSpecs)
                 {
-                    procSpec.Trim();
-
-                    Process[] procs = Process.GetProcessesByName(procSpec);
+                    Process[] procs = Process.GetProcessesByName(procSpec.Trim());
 
                     foreach (var proc in procs)
                     {
