@@ -170,12 +170,12 @@ namespace BCSyncUnlock
 
 				foreach (var vDir in Directory.GetDirectories(workspaceRoot)) {
 					try {
-						using (var vaseLink = client.LinkFromPath(vDir)) {
+						using (var vaultLink = client.LinkFromPath(vDir)) {
 
-							if (!vaseLink.DateTimeUTC.HasValue) {
-								vaseLink.WorkMode = true;
+							if (!vaultLink.DateTimeUTC.HasValue) {
+								vaultLink.WorkMode = true;
 								try {
-									using (var dr = vaseLink.CreateVault()) {
+									using (var dr = vaultLink.CreateVault()) {
 										if (dr != null) {
 											Application.DoEvents();
 
@@ -921,19 +921,19 @@ namespace BCSyncUnlock
             }
             return result;
         }
-        internal string ParseM360TenantName(string tetnantURL, out string tenantName)
+        internal string ParseM360TenantName(string tenantURL, out string tenantName)
         {
             tenantName = ""; string tenantDomain = "";
 
-            var indx = tetnantURL.IndexOf('.');
+            var indx = tenantURL.IndexOf('.');
             if (indx > 0)
             {
-                tenantName = tetnantURL.Substring(0, indx);
-                tenantDomain = tetnantURL.Substring(indx + 1);
+                tenantName = tenantURL.Substring(0, indx);
+                tenantDomain = tenantURL.Substring(indx + 1);
             }
             else
             {
-                tenantName = tetnantURL;
+                tenantName = tenantURL;
             }
 
             return tenantDomain;
