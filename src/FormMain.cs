@@ -413,8 +413,6 @@ namespace BCSyncUnlock
                         string sVaultName = vaultNode.Attributes["_DISPLAYNAME"].Value;
                         if (sVaultOID == "" || sVaultName == "") continue;
                         if (vaultNode.Attributes["Error"] != null) continue; // Don't have required access to the Vault
-                        var foldersTotal = vaultNode.Attributes["_FoldersTotal"];
-                        if (foldersTotal != null) { var sFileFolderTotal = foldersTotal.Value; }
                         string sFilesTotal = "0";
                         var docsTotal = vaultNode.Attributes["_DocumentsTotal"];
                         if (docsTotal != null) { sFilesTotal = docsTotal.Value; }
